@@ -25,6 +25,7 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Forms;
 using WinForms_GettingStarted;
+using WinForms_GettingStarted.Forms;
 using Timer = System.Threading.Timer;
 
 namespace WinForms_GettingStarted

@@ -16,7 +16,7 @@ namespace WinForms_GettingStarted
 
         public ChromiumWebBrowser webview;
 
-        JsHandler jsHandler = null;
+        JsHandler2 jsHandler = null;
 
         string kioskUrl = "";
 
@@ -105,8 +105,8 @@ namespace WinForms_GettingStarted
             webview.DragHandler = new DragHandler();
             webview.JsDialogHandler = new DialogHandler();
             webview.JavascriptObjectRepository.Settings.LegacyBindingEnabled = true;
-            // This window gets its own JsHandler, built from this form.
-            this.jsHandler = new JsHandler(this);
+            // This window gets its own JsHandler2, built from this form.
+            this.jsHandler = new JsHandler2(this);
 
             // 設定為 Fill，讓瀏覽器控制項充滿整個剩餘空間
             webview.Dock = System.Windows.Forms.DockStyle.Fill;
@@ -117,7 +117,7 @@ namespace WinForms_GettingStarted
             webview.JavascriptObjectRepository.Register("jsHandler", this.jsHandler, isAsync: true, BindingOptions.DefaultBinder);
             BoundObject boundObjForm = new BoundObject(webview);
             webview.JavascriptObjectRepository.Register("bound", boundObjForm, isAsync: true, BindingOptions.DefaultBinder);
-            webview.RequestHandler = new MyRequestHandler();
+            webview.RequestHandler = new Form1.MyRequestHandler(parentForm);
 
             webview.LoadError += webview_OnLoadError;
 
@@ -134,6 +134,18 @@ namespace WinForms_GettingStarted
             };
 
 
+        }
+
+        /// <summary>
+        /// JsHandler2.SendEnableMusic 呼叫：交給 Form1（openSound、form1JsCallback），在 Form1 的 UI 執行緒執行。
+        /// </summary>
+        public void form2PlayMusicCallback()
+        {
+            parentForm.BeginInvoke((MethodInvoker)(() =>
+            {
+                parentForm.openSound = true;
+                parentForm.form1JsCallback("playMusic");
+            }));
         }
 
         private void webview_OnLoadError(object sender, LoadErrorEventArgs e)
