@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using CefSharp;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using WinForms_GettingStarted;
 using Xunit;
 
@@ -116,6 +117,22 @@ namespace WinForms_GettingStarted.Tests
 
         /// <summary>One page-console command, as typed on the program's standard input.</summary>
         public string Page(string command) => PageConsole.Execute(command);
+
+        /// <summary>A bound-object call from the page; the value it returned to the page.</summary>
+        public JToken Call(string command)
+        {
+            string line = Page(command);
+            Assert.DoesNotContain(" !! ", line);
+            return JToken.Parse(line.Substring(line.IndexOf(" -> ") + 4));
+        }
+
+        /// <summary>Form1 rebuilds its browser on url (a new browser and KeyboardHandler) and waits for the load.</summary>
+        public void FreshPage(string url)
+        {
+            int mark = Mark;
+            OnUi(() => Form.NavigateToBrandNewPage(url));
+            WaitFor("偵測到路由變化: " + url, mark);
+        }
 
         /// <summary>Loads url in Form1's current browser and waits until the load ends.</summary>
         public void Load(string url)
