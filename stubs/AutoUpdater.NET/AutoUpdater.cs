@@ -14,6 +14,7 @@ namespace AutoUpdaterDotNET
 {
     public static class AutoUpdater
     {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void Start(string appCast)
         {
             try
@@ -22,7 +23,8 @@ namespace AutoUpdaterDotNET
                 {
                     XElement item = XDocument.Parse(web.DownloadString(appCast)).Root;
                     Version latest = new Version(item.Element("version").Value);
-                    Version installed = Assembly.GetEntryAssembly().GetName().Version;
+                    // The program that called; a host such as a test runner has no entry assembly.
+                    Version installed = (Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly()).GetName().Version;
                     Console.WriteLine($"[AutoUpdater] installed {installed}, latest {latest}");
                     if (latest <= installed)
                     {
