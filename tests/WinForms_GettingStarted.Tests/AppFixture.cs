@@ -165,6 +165,29 @@ namespace WinForms_GettingStarted.Tests
             throw new TimeoutException("no open " + typeof(T).Name);
         }
 
+        /// <summary>Runs body with AppGlobals' apiUrl pointed elsewhere, then points it back.</summary>
+        public T WithApi<T>(string api, Func<T> body)
+        {
+            AppGlobals.InitSettingObj.apiUrl = api;
+            try
+            {
+                return body();
+            }
+            finally
+            {
+                AppGlobals.InitSettingObj.apiUrl = Api;
+            }
+        }
+
+        /// <summary>Closes every open window but Form1 (dialogs and message boxes).</summary>
+        public void CloseDialogs()
+        {
+            OnUi(() =>
+            {
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != Form).ToList()) dialog.Close();
+            });
+        }
+
         /// <summary>Clicks the button with this text on an open form.</summary>
         public void Click(Form form, string text)
         {

@@ -26,21 +26,6 @@ namespace WinForms_GettingStarted.Tests
             return Regex.Match(line, "'([0-9a-f-]{36})'").Groups[1].Value;
         }
 
-        /// <summary>Points AppGlobals' apiUrl elsewhere for the body, then back.</summary>
-        private T WithApi<T>(string api, Func<T> body)
-        {
-            string saved = AppGlobals.InitSettingObj.apiUrl;
-            AppGlobals.InitSettingObj.apiUrl = api;
-            try
-            {
-                return body();
-            }
-            finally
-            {
-                AppGlobals.InitSettingObj.apiUrl = saved;
-            }
-        }
-
         [Fact]
         public void SendDepositWithUUID_CreditsTheMember_KeepsTheNewNonce_UuidIsOneShot()
         {
@@ -80,10 +65,10 @@ namespace WinForms_GettingStarted.Tests
             using (var html = new OneAnswerServer(200, "<html>"))
             using (var empty = new OneAnswerServer(200, ""))
             {
-                Assert.Equal("API 回傳格式非預期，無法解析", WithApi(html.Url, () => (string)app.Call($"jsHandler.SendDepositWithUUID(102, 1, \"\", \"{DepositUuid()}\")")["Message"]));
-                Assert.Equal("API 回傳為空", WithApi(empty.Url, () => (string)app.Call($"jsHandler.SendDepositWithUUID(102, 1, \"\", \"{DepositUuid()}\")")["Message"]));
+                Assert.Equal("API 回傳格式非預期，無法解析", app.WithApi(html.Url, () => (string)app.Call($"jsHandler.SendDepositWithUUID(102, 1, \"\", \"{DepositUuid()}\")")["Message"]));
+                Assert.Equal("API 回傳為空", app.WithApi(empty.Url, () => (string)app.Call($"jsHandler.SendDepositWithUUID(102, 1, \"\", \"{DepositUuid()}\")")["Message"]));
             }
-            string refused = WithApi("http://127.0.0.1:1", () => (string)app.Call($"jsHandler.SendDepositWithUUID(102, 1, \"\", \"{DepositUuid()}\")")["Message"]);
+            string refused = app.WithApi("http://127.0.0.1:1", () => (string)app.Call($"jsHandler.SendDepositWithUUID(102, 1, \"\", \"{DepositUuid()}\")")["Message"]);
             Assert.StartsWith("開分失敗：", refused);
         }
 
@@ -119,15 +104,7 @@ namespace WinForms_GettingStarted.Tests
             Assert.Contains("\"apiState\":\"rejected\"", app.WaitFor("window.handleBillChangerMachine(", mark));
 
             mark = app.Mark;
-            AppGlobals.InitSettingObj.apiUrl = "http://127.0.0.1:1";
-            try
-            {
-                await Program.OnBillEscrowed("tx-3", 100);
-            }
-            finally
-            {
-                AppGlobals.InitSettingObj.apiUrl = app.Api;
-            }
+            app.WithApi("http://127.0.0.1:1", () => Program.OnBillEscrowed("tx-3", 100).Wait(30000));
             Assert.Contains("\"apiState\":\"unknown\"", app.WaitFor("window.handleBillChangerMachine(", mark));
         }
 
@@ -158,29 +135,15 @@ namespace WinForms_GettingStarted.Tests
                 app.Form.shareAccountToken = token;
             }
 
-            UploadResult offline = await WithApiAsync("http://127.0.0.1:1", () => MachineApiService.SendDeviceLogAsync("{}"));
+            UploadResult offline = app.WithApi("http://127.0.0.1:1", () => MachineApiService.SendDeviceLogAsync("{}").GetAwaiter().GetResult());
             Assert.True(offline.Attempted);
             Assert.Equal(0, offline.StatusCode);
-            Assert.Null(await WithApiAsync("http://127.0.0.1:1", () => MachineApiService.GetSpeedTestUrlAsync()));
+            Assert.Null(app.WithApi("http://127.0.0.1:1", () => MachineApiService.GetSpeedTestUrlAsync().GetAwaiter().GetResult()));
             using (var html = new OneAnswerServer(200, "<html>"))
             {
-                UploadResult badBody = await WithApiAsync(html.Url, () => MachineApiService.SendDeviceLogAsync("{}"));
+                UploadResult badBody = app.WithApi(html.Url, () => MachineApiService.SendDeviceLogAsync("{}").GetAwaiter().GetResult());
                 Assert.Equal(200, badBody.StatusCode);
                 Assert.StartsWith("回傳非預期格式", badBody.Message);
-            }
-        }
-
-        private async Task<T> WithApiAsync<T>(string api, Func<Task<T>> body)
-        {
-            string saved = AppGlobals.InitSettingObj.apiUrl;
-            AppGlobals.InitSettingObj.apiUrl = api;
-            try
-            {
-                return await body();
-            }
-            finally
-            {
-                AppGlobals.InitSettingObj.apiUrl = saved;
             }
         }
 

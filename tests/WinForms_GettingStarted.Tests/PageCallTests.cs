@@ -72,6 +72,12 @@ namespace WinForms_GettingStarted.Tests
             var browser = app.OnUi(() => AppFixture.AllControls(dialog).OfType<ChromiumWebBrowser>().Single());
             Assert.Equal(app.Api + "/speedtest", browser.Address);
             dialog.Invoke((Action)dialog.Close);
+
+            // No speed-test URL from the server: a message instead of the dialog.
+            app.WithApi("http://127.0.0.1:1", () => app.Call("jsHandler.speedTest()"));
+            Thread.Sleep(500);
+            app.OnUi(() => Assert.Empty(Application.OpenForms.OfType<UrlDialogForm>()));
+            app.CloseDialogs();
         }
 
         [Fact]
@@ -178,10 +184,7 @@ namespace WinForms_GettingStarted.Tests
             app.WaitFor("latest 1.9.1", mark);
             app.WaitFor("GET /update/update.xml 200", mark);
             Thread.Sleep(500);
-            app.OnUi(() =>
-            {
-                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != app.Form).ToList()) dialog.Close();
-            });
+            app.CloseDialogs();
         }
     }
 }

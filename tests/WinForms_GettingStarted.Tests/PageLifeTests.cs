@@ -65,9 +65,15 @@ namespace WinForms_GettingStarted.Tests
             File.WriteAllBytes(Path.Combine(AppFixture.Dir, "Resource", "game_video", "OKGO_SLOT05.mp4"), new byte[70000]);
             Directory.CreateDirectory(Path.Combine(AppFixture.Dir, "Resource", "campaigns", "spring sale"));
             File.WriteAllBytes(Path.Combine(AppFixture.Dir, "Resource", "campaigns", "spring sale", "a.png"), new byte[10]);
+            Directory.CreateDirectory(Path.Combine(AppFixture.Dir, "Resource", "sounds"));
+            File.WriteAllBytes(Path.Combine(AppFixture.Dir, "Resource", "sounds", "win.mp3"), new byte[20]);
+            Directory.CreateDirectory(Path.Combine(AppFixture.Dir, "Resource", "images", "jackpot"));
+            File.WriteAllBytes(Path.Combine(AppFixture.Dir, "Resource", "images", "jackpot", "jackpot-machine-logo.png"), new byte[30]);
 
             Assert.EndsWith("-> local 70000 bytes", app.Page($"fetch {app.Api}/machine/GameVideo/OKGO_SLOT05.mp4"));
             Assert.EndsWith("-> local 10 bytes", app.Page($"fetch {app.Api}/x/campaigns/spring%20sale/a.png"));
+            Assert.EndsWith("-> local 20 bytes", app.Page($"fetch {app.Api}/x/sounds/win.mp3"));
+            Assert.EndsWith("-> local 30 bytes", app.Page($"fetch {app.Api}/any/dir/jackpot-machine-logo.png"));
             Assert.Contains("-> network 200", app.Page($"fetch {app.Api}/machine/GameVideo/OTHER.mp4"));
             Assert.Contains("-> network 200", app.Page($"fetch {app.Api}/x/campaigns/spring%20sale/a.txt"));
             Assert.Contains("-> network 200", app.Page($"fetch {app.Api}/x/sounds/missing.mp3"));

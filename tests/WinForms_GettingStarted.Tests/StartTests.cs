@@ -27,6 +27,9 @@ namespace WinForms_GettingStarted.Tests
             Assert.NotNull(Program._ba);
             Assert.Equal(app.Api + "/", app.Form.boundObj.LastMainUrl);
             Assert.False(string.IsNullOrEmpty(app.Form.machineNonce));
+            // The Windows-only parts run and log their failure here.
+            app.WaitFor("[TouchWatchdog] [Watchdog] [Watchdog] ERROR: Device not found.");
+            app.WaitFor("[TopMostKeeper] ");
         }
 
         [Fact]
