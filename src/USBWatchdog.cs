@@ -137,8 +137,9 @@ public class USBWatchdog : IDisposable
             {
                 sb.AppendLine("echo [Watchdog] Parent unknown, restarting all Root Hubs...");
                 // %% escapes the loop variable inside a batch file, and ^| keeps the pipe inside
-                // the for command. The first token of each ROOT_HUB line is the device.
-                sb.AppendLine("for /f \"tokens=1\" %%i in ('pnputil /enum-devices /class USB /connected ^| findstr \"ROOT_HUB\"') do pnputil /disable-device \"%%i\"");
+                // the for command. Each ROOT_HUB line reads "Instance ID: <id>", so the third
+                // token is the device.
+                sb.AppendLine("for /f \"tokens=3\" %%i in ('pnputil /enum-devices /class USB /connected ^| findstr \"ROOT_HUB\"') do pnputil /disable-device \"%%i\"");
             }
             else
             {
@@ -151,7 +152,7 @@ public class USBWatchdog : IDisposable
             sb.AppendLine("echo [Watchdog] Enabling devices...");
             if (string.IsNullOrEmpty(parentId))
             {
-                sb.AppendLine("for /f \"tokens=1\" %%i in ('pnputil /enum-devices /class USB /connected ^| findstr \"ROOT_HUB\"') do pnputil /enable-device \"%%i\"");
+                sb.AppendLine("for /f \"tokens=3\" %%i in ('pnputil /enum-devices /class USB /connected ^| findstr \"ROOT_HUB\"') do pnputil /enable-device \"%%i\"");
             }
             else
             {
@@ -166,7 +167,7 @@ public class USBWatchdog : IDisposable
             // An existing task is kept as is. It points at the same script path.
             if (IsTaskRegistered(TASK_NAME)) return;
 
-            string taskCmd = $"\"{repairScriptPath}\"";
+            string taskCmd = $"\\\"{repairScriptPath}\\\"";
             // The task is started on demand with /run. /RL HIGHEST runs the script elevated, and
             // /F overwrites a task of the same name.
             string args = $"/Create /TN \"{TASK_NAME}\" /TR \"{taskCmd}\" /SC ONCE /ST 00:00 /RL HIGHEST /F";
@@ -181,9 +182,11 @@ public class USBWatchdog : IDisposable
             };
             // The runas verb asks for elevation. A declined prompt throws, and the catch below
             // logs it.
-            var proc = Process.Start(psi);
-            proc.WaitForExit();
-            if (proc.ExitCode == 0) Log($"Root Hub repair task registered.");
+            using (var proc = Process.Start(psi))
+            {
+                proc.WaitForExit();
+                if (proc.ExitCode == 0) Log($"Root Hub repair task registered.");
+            }
         }
         catch (Exception ex) { Log($"Registration Error: {ex.Message}"); }
     }
@@ -306,7 +309,7 @@ public class USBWatchdog : IDisposable
         {
             // The task itself runs elevated, so this call needs no prompt. It does not wait for
             // the repair to finish.
-            Process.Start(new ProcessStartInfo { FileName = "schtasks.exe", Arguments = $"/run /TN \"{TASK_NAME}\"", UseShellExecute = false, CreateNoWindow = true });
+            Process.Start(new ProcessStartInfo { FileName = "schtasks.exe", Arguments = $"/run /TN \"{TASK_NAME}\"", UseShellExecute = false, CreateNoWindow = true })?.Dispose();
             Log("[Watchdog] Repair task triggered.");
         }
         catch (Exception ex) { Log($"[Watchdog] Repair trigger failed: {ex.Message}"); }

@@ -754,7 +754,7 @@ namespace WinForms_GettingStarted
                         // Strings go through JsStr for single-quoted JS literals. Feature flags
                         // are passed as 1 or 0.
                         webview.ExecuteScriptAsync(
-                        $"window.handleSerialKey('{JsStr(serialKey)}','{JsStr(shareAccountToken)}','{JsStr(promotionCode)}',{screenType}," +
+                        $"window.handleSerialKey('{JsStr(serialKey)}','{JsStr(shareAccountToken)}','{JsStr(promotionCode)}',{screenType ?? 0}," +
                        $"{(Program._enableBillAcceptor ? 1 : 0)}," +
                        $"{(Program._enableKeypad ? 1 : 0)}," +
                        $"{(EnableManualDeposit ? 1 : 0)});");
@@ -1329,7 +1329,7 @@ namespace WinForms_GettingStarted
                 return;
             }
             // mailto links have no handler in CEF, and that error is expected.
-            if (args.ErrorCode == CefErrorCode.UnknownUrlScheme && args.Frame.Url.StartsWith("mailto"))
+            if (args.ErrorCode == CefErrorCode.UnknownUrlScheme && args.FailedUrl.StartsWith("mailto"))
             {
                 return;
             }
@@ -1618,8 +1618,11 @@ namespace WinForms_GettingStarted
                     {
                         localResourcePath = $"{Directory.GetCurrentDirectory()}\\Resource\\{baseDirPath}\\{url.Segments[2].TrimEnd('/')}\\{url.Segments.LastOrDefault()}";
                     }
-                    // This branch always answers locally; no File.Exists check is made here.
-                    return new MyResourceHandler(localResourcePath);
+                    // A missing local file falls through to the network, as in the branches above.
+                    if (File.Exists(localResourcePath))
+                    {
+                        return new MyResourceHandler(localResourcePath);
+                    }
                 }
 
 
@@ -1834,7 +1837,7 @@ namespace WinForms_GettingStarted
             // This is sent regardless of alreadySendToken, so a page may receive handleSerialKey
             // both here and after loading.
             webview.ExecuteScriptAsync(
-                $"window.handleSerialKey('{JsStr(serialKey)}','{JsStr(shareAccountToken)}','{JsStr(promotionCode)}',{screenType}," +
+                $"window.handleSerialKey('{JsStr(serialKey)}','{JsStr(shareAccountToken)}','{JsStr(promotionCode)}',{screenType ?? 0}," +
                $"{(Program._enableBillAcceptor ? 1 : 0)}," +
                $"{(Program._enableKeypad ? 1 : 0)}," +
                $"{(EnableManualDeposit ? 1 : 0)});");
@@ -1847,11 +1850,13 @@ namespace WinForms_GettingStarted
         /// </summary>
         public async Task EnableMobileEmulation()
         {
-            DevToolsClient devToolsClient = webview.GetDevToolsClient();
-            await devToolsClient.Network.SetUserAgentOverrideAsync(
-                "Mozilla/5.0 (iPhone; CPU iPhone OS 13_2_3 like Mac OS X) AppleWebKit/605.1.15 (KHTML, like Gecko) Version/13.0.3 Mobile/15E148 Safari/04.1");
+            using (DevToolsClient devToolsClient = webview.GetDevToolsClient())
+            {
+                await devToolsClient.Network.SetUserAgentOverrideAsync(
+                    "Mozilla/5.0 (iPhone; CPU iPhone OS 13_2_3 like Mac OS X) AppleWebKit/605.1.15 (KHTML, like Gecko) Version/13.0.3 Mobile/15E148 Safari/04.1");
 
-            await devToolsClient.Emulation.SetDeviceMetricsOverrideAsync(this.screenFullWidth, this.screenFullHeight, 1, mobile: true, default(double?), screenWidth: this.screenFullWidth, screenHeight: this.screenFullHeight, default(int?), default(int?), default(bool?), new CefSharp.DevTools.Emulation.ScreenOrientation { Type = ScreenOrientationType.PortraitPrimary }, viewport: null, displayFeature: null, devicePosture: null, default(SetDeviceMetricsOverrideScrollbarType?), default(bool?));
+                await devToolsClient.Emulation.SetDeviceMetricsOverrideAsync(this.screenFullWidth, this.screenFullHeight, 1, mobile: true, default(double?), screenWidth: this.screenFullWidth, screenHeight: this.screenFullHeight, default(int?), default(int?), default(bool?), new CefSharp.DevTools.Emulation.ScreenOrientation { Type = ScreenOrientationType.PortraitPrimary }, viewport: null, displayFeature: null, devicePosture: null, default(SetDeviceMetricsOverrideScrollbarType?), default(bool?));
+            }
             // This reloads only on the first enable, so the page re-requests with the mobile user
             // agent. Repeated calls keep the current page.
             if (!_isEmulationActive)
@@ -1866,10 +1871,12 @@ namespace WinForms_GettingStarted
         /// </summary>
         public async Task ClearEmulation()
         {
-            DevToolsClient devToolsClient = webview.GetDevToolsClient();
-            await devToolsClient.Emulation.ClearDeviceMetricsOverrideAsync();
-            await devToolsClient.Network.SetUserAgentOverrideAsync("");
-            await devToolsClient.Emulation.SetPageScaleFactorAsync(1.0);
+            using (DevToolsClient devToolsClient = webview.GetDevToolsClient())
+            {
+                await devToolsClient.Emulation.ClearDeviceMetricsOverrideAsync();
+                await devToolsClient.Network.SetUserAgentOverrideAsync("");
+                await devToolsClient.Emulation.SetPageScaleFactorAsync(1.0);
+            }
 
             // This mirrors enable: it reloads only when emulation was active.
             if (_isEmulationActive)
@@ -1922,11 +1929,13 @@ namespace WinForms_GettingStarted
                 // Only useMobileType 1 turns on mobile emulation.
                 if (gamePositionObj != null && gamePositionObj.useMobileType == 1)
                 {
-                    var devTools = this.webview.GetDevToolsClient();
-                    // 如果有devtool則開啟Mobile模擬
-                    if (devTools != null)
+                    using (var devTools = this.webview.GetDevToolsClient())
                     {
-                        await EnableMobileEmulation();
+                        // 如果有devtool則開啟Mobile模擬
+                        if (devTools != null)
+                        {
+                            await EnableMobileEmulation();
+                        }
                     }
                 }
             }
@@ -1997,6 +2006,8 @@ namespace WinForms_GettingStarted
             }
             this.InvokeIfRequired(() =>
             {
+                // A second call may have opened its dialog while this one awaited the URL.
+                if (_speedTestDialog != null) return;
                 using (var dlg = new UrlDialogForm(targetUrl))
                 {
                     _speedTestDialog = dlg;
@@ -2603,7 +2614,7 @@ namespace WinForms_GettingStarted
 
         /// <summary>
         /// 列出所有螢幕資訊，回傳 1080x1920 螢幕的索引（找不到時為 0），
-        /// 並將 screenFullWidth / screenFullHeight 設為掃描到的螢幕尺寸。
+        /// 並將 screenFullWidth / screenFullHeight 設為所選螢幕的尺寸。
         /// </summary>
         public int DisplayScreenResolutions()
         {
@@ -2637,6 +2648,8 @@ namespace WinForms_GettingStarted
                 }
 
             }
+            screenFullWidth = Screen.AllScreens[selectedScreenIndex].Bounds.Width;
+            screenFullHeight = Screen.AllScreens[selectedScreenIndex].Bounds.Height;
                return selectedScreenIndex;
         }
 

@@ -310,12 +310,11 @@ namespace WinForms_GettingStarted
         }
 
         /// <summary>
-        /// 寫入主控台訊息，第一次寫入包 try/catch 靜默。
+        /// 寫入主控台訊息，寫入包 try/catch 靜默。
         /// </summary>
         private static void LogSafe(string message)
         {
             try { Console.WriteLine(message); } catch { }
-            Console.WriteLine(message);
         }
     }
 }

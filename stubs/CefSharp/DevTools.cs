@@ -1,10 +1,11 @@
 // Stand-in for CefSharp's DevTools client: each protocol call is printed and completes at once.
+using System;
 using System.Threading.Tasks;
 using CefSharp.DevTools.Emulation;
 
 namespace CefSharp.DevTools
 {
-    public class DevToolsClient
+    public class DevToolsClient : IDisposable
     {
         internal DevToolsClient(int identifier)
         {
@@ -16,6 +17,10 @@ namespace CefSharp.DevTools
         public HeapProfilerClient HeapProfiler { get; }
         public EmulationClient Emulation { get; }
         public NetworkClient Network { get; }
+
+        public void Dispose()
+        {
+        }
 
         internal static Task Send(int identifier, string method)
         {

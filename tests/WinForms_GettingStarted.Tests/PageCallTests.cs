@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using CefSharp.WinForms;
 using Newtonsoft.Json.Linq;
@@ -67,17 +68,25 @@ namespace WinForms_GettingStarted.Tests
         [Fact]
         public void SpeedTest_OpensTheServersSpeedTestPage()
         {
-            app.Call("jsHandler.speedTest()");
+            // The call returns to the page only when the dialog closes if the URL came back at once.
+            var call = Task.Run(() => app.Call("jsHandler.speedTest()"));
             var dialog = app.WaitForForm<UrlDialogForm>();
             var browser = app.OnUi(() => AppFixture.AllControls(dialog).OfType<ChromiumWebBrowser>().Single());
             Assert.Equal(app.Api + "/speedtest", browser.Address);
             dialog.Invoke((Action)dialog.Close);
+            call.Wait();
+            while (!app.OnUi(() => dialog.IsDisposed)) Thread.Sleep(50);
 
             // No speed-test URL from the server: a message instead of the dialog.
-            app.WithApi("http://127.0.0.1:1", () => app.Call("jsHandler.speedTest()"));
+            int mark = app.Mark;
+            app.WithApi("http://127.0.0.1:1", () =>
+            {
+                call = Task.Run(() => app.Call("jsHandler.speedTest()"));
+                return app.WaitFor("[speedTest] ", mark);
+            });
             Thread.Sleep(500);
             app.OnUi(() => Assert.Empty(Application.OpenForms.OfType<UrlDialogForm>()));
-            app.CloseDialogs();
+            while (!call.Wait(200)) app.CloseDialogs();
         }
 
         [Fact]

@@ -77,6 +77,7 @@ namespace WinForms_GettingStarted.Tests
             Assert.Contains("-> network 200", app.Page($"fetch {app.Api}/machine/GameVideo/OTHER.mp4"));
             Assert.Contains("-> network 200", app.Page($"fetch {app.Api}/x/campaigns/spring%20sale/a.txt"));
             Assert.Contains("-> network 200", app.Page($"fetch {app.Api}/x/sounds/missing.mp3"));
+            Assert.Contains("-> network 200", app.Page($"fetch {app.Api}/images/arcade/Game_Default.webm"));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
+using WinForms_GettingStarted.Forms;
 using Xunit;
 
 namespace WinForms_GettingStarted.Tests
@@ -40,6 +41,32 @@ namespace WinForms_GettingStarted.Tests
             Assert.Single(lines, l => l == $"[page 1] window.handleSerialKey('A1','{machine.Token}','',1,1,1,1);");
             Assert.Single(lines, l => l == "[page 1] window.handleFeatureFlag('WITHDRAW_BTN_SHOW',1);");
             Assert.Equal(AppFixture.TransactionKey, app.Form.transactionKey);
+        }
+
+        [Fact]
+        public void WithoutMachineFile_LoadAndAppReadySendScreenTypeZero()
+        {
+            string path = Path.Combine(AppFixture.Dir, "machine.txt");
+            string saved = File.ReadAllText(path);
+            File.Delete(path);
+            try
+            {
+                int mark = app.Mark;
+                Form1 second = app.OnUi(() => new Form1(AppGlobals.InitSettingObj, 1, null));
+                int id = second.webview.GetBrowser().Identifier;
+                Assert.EndsWith("'',0,1,1,1);", app.WaitFor($"[page {id}] window.handleSerialKey(", mark));
+                mark = app.Mark;
+                app.Call($"#{id} jsHandler.AppReady()");
+                Assert.EndsWith("'',0,1,1,1);", app.WaitFor($"[page {id}] window.handleSerialKey(", mark));
+                // The exit snapshot is written once per process; it is left to UserCloseAfterAppReady.
+                AppFixture.SetField(second, "_frontendReady", false);
+                app.OnUi(() => second.Close());
+                app.OnUi(() => NetSignal.Start());
+            }
+            finally
+            {
+                File.WriteAllText(path, saved);
+            }
         }
     }
 }
