@@ -196,10 +196,10 @@ public class USBWatchdog : IDisposable
         try
         {
             // Backslashes are doubled inside the quoted WMI key, so USB\VID becomes USB\\VID.
-            using (var searcher = new ManagementObject($"Win32_PnPEntity.DeviceID=\"{instanceId.Replace("\\", "\\\\")}\""))
+            using (var pnpEntity = new ManagementObject($"Win32_PnPEntity.DeviceID=\"{instanceId.Replace("\\", "\\\\")}\""))
             {
-                searcher.Get();
-                object parentId = searcher["ParentDeviceID"];
+                pnpEntity.Get();
+                object parentId = pnpEntity["ParentDeviceID"];
                 // The parent ID is also written into the batch file, so it passes the same
                 // character check.
                 if (parentId != null && IsSafeDeviceId(parentId.ToString()))

@@ -43,15 +43,15 @@ namespace WinForms_GettingStarted
             string aesPromo = AESUtil.AESEncrypt(promotionCode, form1.transactionKey);
 
             // MO004: 送 machineNonce 計算 hwid
-            var machineNonce0 = form1.machineNonce;
+            var machineNonce = form1.machineNonce;
             string hwidForThisRequest = null;
-            if (!string.IsNullOrEmpty(machineNonce0))
+            if (!string.IsNullOrEmpty(machineNonce))
             {
                 try
                 {
                     // A missing native DLL or a 32/64-bit mismatch only drops hwid from the
                     // request. Any other exception propagates to the caller.
-                    hwidForThisRequest = HardwareIdNative.ComputeHwid(machineNonce0);
+                    hwidForThisRequest = HardwareIdNative.ComputeHwid(machineNonce);
                 }
                 catch (DllNotFoundException)
                 {

@@ -883,19 +883,19 @@ namespace WinForms_GettingStarted
                 {
                     // formObj is created when the page first resolves it. form2 is null unless
                     // screenType 10 created the second window.
-                    FormObj formObj2 = new FormObj(this, form2);
-                    e.ObjectRepository.Register(e.ObjectName, formObj2, isAsync: true, CefSharp.BindingOptions.DefaultBinder);
+                    FormObj formObj = new FormObj(this, form2);
+                    e.ObjectRepository.Register(e.ObjectName, formObj, isAsync: true, CefSharp.BindingOptions.DefaultBinder);
                 }
             };
 
             // 瀏覽器初始化完成後登記視窗並重新計算大小
             webview.IsBrowserInitializedChanged += (sender, args) =>
             {
-                var sbowser = (ChromiumWebBrowser)sender;
-                if (sbowser.IsBrowserInitialized)
+                var chromiumWebBrowser = (ChromiumWebBrowser)sender;
+                if (chromiumWebBrowser.IsBrowserInitialized)
                 {
                     // WindowMessageRecorder：登記此 CEF 主視窗給訊息記錄服務（診斷用）
-                    var browser = sbowser.GetBrowser();
+                    var browser = chromiumWebBrowser.GetBrowser();
                     // The CEF window handle exists only after initialization, so it is registered
                     // here and not at construction.
                     WinForms_GettingStarted.Services.WindowMessageRecorderService.TrackWindow(
@@ -1221,10 +1221,10 @@ namespace WinForms_GettingStarted
                 // 2. V8 Garbage Collection via DevTools
                 try
                 {
-                    DevToolsClient devTools2 = webview.GetDevToolsClient();
-                    await devTools2.HeapProfiler.EnableAsync();
-                    await devTools2.HeapProfiler.CollectGarbageAsync();
-                    await devTools2.HeapProfiler.DisableAsync();
+                    DevToolsClient devTools = webview.GetDevToolsClient();
+                    await devTools.HeapProfiler.EnableAsync();
+                    await devTools.HeapProfiler.CollectGarbageAsync();
+                    await devTools.HeapProfiler.DisableAsync();
                     Console.WriteLine("V8 GC triggered.");
 
                 }
@@ -1889,9 +1889,9 @@ namespace WinForms_GettingStarted
         /// <summary>
         /// 接收遊戲代碼與按鍵座標設定，進入遊戲
         /// </summary>
-        /// <param name="pram">遊戲代碼</param>
+        /// <param name="code">遊戲代碼</param>
         /// <param name="keyPosition">按鍵座標 JSON</param>
-        public async Task form1GameCodeCallback(string pram, string keyPosition)
+        public async Task form1GameCodeCallback(string code, string keyPosition)
         {
             // 離開大廳（進入遊戲）→ 停閒置計時
             _isInLobby = false;
@@ -1907,7 +1907,7 @@ namespace WinForms_GettingStarted
             }
 
             jiliProgressComplete = false;
-            gameCode = pram;
+            gameCode = code;
             gameKeyPosition = keyPosition;
             // Reset before parsing, so empty or invalid JSON leaves null. Key mapping is then
             // disabled (see the guard in form1GameCodeMouseClickAsync).
@@ -2046,12 +2046,12 @@ namespace WinForms_GettingStarted
                     return;
                 }
                 //gameCode.Split('_')[0] 會是遊戲商代碼
-                string gameCodeSplitter = gameCode.Split('_')[0];
+                string providerCode = gameCode.Split('_')[0];
 
                 // The provider prefix comes before the first '_': "JILISW_X" gives "JILISW", and a
                 // code without '_' is its own prefix. The listed providers skip the start and
                 // focus clicks.
-                if (gameCode.Split('_')[0] != "RK5" && gameCode.Split('_')[0] != "CQ9" && gameCode != "BE_GINKGO01" && gameCodeSplitter != "DG" && gameCodeSplitter != "MT")
+                if (gameCode.Split('_')[0] != "RK5" && gameCode.Split('_')[0] != "CQ9" && gameCode != "BE_GINKGO01" && providerCode != "DG" && providerCode != "MT")
                 {
                     // The first key after entering a game only clicks Start and clears it, so that
                     // key is not mapped. Later keys first click (10,10) to give the game frame
@@ -2078,7 +2078,7 @@ namespace WinForms_GettingStarted
 
                         // For these games, after the optional menu click, the page receives code
                         // 999 instead of up/down taps.
-                        if (gameCodeSplitter== "JILISW" || gameCode== "BE_GINKGO01"||gameCode== "DG_Lobby")
+                        if (providerCode== "JILISW" || gameCode== "BE_GINKGO01"||gameCode== "DG_Lobby")
                         {
                             this.webview.ExecuteScriptAsync($"window.handleKeyDown({int.Parse("999")});");
                             break;
@@ -2102,7 +2102,7 @@ namespace WinForms_GettingStarted
                             await MouseLeftDown(gamePositionObj.menu.x, gamePositionObj.menu.y);
                             await Task.Delay(500);
                         }
-                        if (gameCodeSplitter == "JILISW" || gameCode == "BE_GINKGO01" || gameCode== "DG_Lobby")
+                        if (providerCode == "JILISW" || gameCode == "BE_GINKGO01" || gameCode== "DG_Lobby")
                         {
                             this.webview.ExecuteScriptAsync($"window.handleKeyDown({int.Parse("999")});");
                             break;
@@ -2217,10 +2217,10 @@ namespace WinForms_GettingStarted
                             List<position> banker = gamePositionObj.banker;
                             for (int i = 0; i < banker.Count; i++)
                             {
-                                position x = banker[i];
-                                if (x != null && x.x > 0)
+                                position bankerSingle = banker[i];
+                                if (bankerSingle != null && bankerSingle.x > 0)
                                 {
-                                    await MouseLeftDown(x.x, x.y);
+                                    await MouseLeftDown(bankerSingle.x, bankerSingle.y);
 
                                     if (banker.Count > 1 && banker.Count - 1 > i)
                                     {
@@ -2238,10 +2238,10 @@ namespace WinForms_GettingStarted
                             List<position> player = gamePositionObj.player;
                             for (int i = 0; i < player.Count; i++)
                             {
-                                position y = player[i];
-                                if (y != null && y.x > 0)
+                                position playerSingle = player[i];
+                                if (playerSingle != null && playerSingle.x > 0)
                                 {
-                                    await MouseLeftDown(y.x, y.y);
+                                    await MouseLeftDown(playerSingle.x, playerSingle.y);
 
                                     if (player.Count > 1 && player.Count - 1 > i)
                                     {

@@ -126,10 +126,10 @@ namespace WinForms_GettingStarted
             {
                 // After initialization, the browser is resized to the maximized, borderless
                 // bounds.
-                var sbowser = (ChromiumWebBrowser)sender;
-                if (sbowser.IsBrowserInitialized)
+                var chromiumWebBrowser = (ChromiumWebBrowser)sender;
+                if (chromiumWebBrowser.IsBrowserInitialized)
                 {
-                    sbowser.GetBrowser().GetHost().WasResized();
+                    chromiumWebBrowser.GetBrowser().GetHost().WasResized();
                 }
             };
 

@@ -80,9 +80,9 @@ namespace WinForms_GettingStarted
 
       
 
-        private readonly char[] _kp898Pattern = "KP".ToCharArray();
+        private readonly char[] _kpPattern = "KP".ToCharArray();
 
-        private readonly char[] _rp698Pattern = "RP".ToCharArray();
+        private readonly char[] _rpPattern = "RP".ToCharArray();
 
         // 雙側按鍵
         private readonly string _sequenceChars = "KPR0123456789";
@@ -296,7 +296,7 @@ namespace WinForms_GettingStarted
         /// page is called, so the page receives the same value as form1.depositUuid. A Guid string
         /// holds only hex digits and hyphens, so it needs no escaping in the quoted argument.
         /// </summary>
-        private void FireKP898(IWebBrowser chromiumWebBrowser)
+        private void FireManualDeposit(IWebBrowser chromiumWebBrowser)
         {
             if (!form1.EnableManualDeposit)
                 return;
@@ -313,7 +313,7 @@ namespace WinForms_GettingStarted
 
         }
 
-        private void FireRP698(IWebBrowser chromiumWebBrowser)
+        private void FireReport(IWebBrowser chromiumWebBrowser)
         {
             if (!form1.EnableManualDeposit)
                 return;
@@ -387,16 +387,16 @@ namespace WinForms_GettingStarted
 
                 if (_lastKeys.Count == 2)
                 {
-                    if (IsMatch(_lastKeys, _kp898Pattern))
+                    if (IsMatch(_lastKeys, _kpPattern))
                     {
-                        FireKP898(chromiumWebBrowser);
+                        FireManualDeposit(chromiumWebBrowser);
                         ResetSeq();
                         return;
                     }
 
-                    if (IsMatch(_lastKeys, _rp698Pattern))
+                    if (IsMatch(_lastKeys, _rpPattern))
                     {
-                        FireRP698(chromiumWebBrowser);
+                        FireReport(chromiumWebBrowser);
                         ResetSeq();
                         return;
                     }
@@ -491,9 +491,6 @@ namespace WinForms_GettingStarted
                 }
                 return false;
             }
-
-            TryMapVkToChar(windowsKeyCode, out char chh);
-            var chhh = IsSequenceKey(char.ToUpperInvariant(chh));
 
             // 然後進行一般的序列處理
             if ((type == KeyType.RawKeyDown || type == KeyType.KeyUp) && !HandleKeyPress(chromiumWebBrowser, windowsKeyCode, type))
@@ -635,13 +632,12 @@ namespace WinForms_GettingStarted
             }
 
 
-            DateTime now2 = DateTime.Now;
-            TimeSpan ret = now2.Subtract(lastKeyPressTime);
+            TimeSpan sinceLastKeyPress = DateTime.Now.Subtract(lastKeyPressTime);
             // Example at 300 ms: after a release at 100 ms, a RawKeyDown before 400 ms is
             // consumed. Key 76 is never dropped here.
             if (type.ToString().Contains("Raw") || type.ToString().Contains("RawKeyDown"))
             {
-                if (ret.TotalSeconds < minKeyPressInterval.TotalSeconds && windowsKeyCode != forceReStartKeyCode)
+                if (sinceLastKeyPress.TotalSeconds < minKeyPressInterval.TotalSeconds && windowsKeyCode != forceReStartKeyCode)
                 {
                     return true;
                 }
