@@ -14,7 +14,7 @@ public static class Extension
     {
         if (control.InvokeRequired)
         {
-            control.Invoke((System.Delegate)action);
+            control.Invoke(action);
         }
         else
         {

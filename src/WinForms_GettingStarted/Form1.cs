@@ -235,11 +235,6 @@ namespace WinForms_GettingStarted
             initForm();
             // Force 輸入法為英文，避免影響密碼等英數輸入
             ForceInputLanguageToEnglish();
-            string curDir = AppDomain.CurrentDomain.BaseDirectory;
-            string serialFileName = "machine.txt";
-            string serialFilePath = Path.Combine(curDir, serialFileName);
-            string promotionFileName = "promotion.txt";
-            string promotionFilePath = Path.Combine(curDir, promotionFileName);
 
             // This uses the constructor's screenType argument. The screenType property stays null
             // until machine.txt is read on the first finished load.
@@ -1513,7 +1508,7 @@ namespace WinForms_GettingStarted
                         if (File.Exists(resourcesFolderPath))
                         {
                             return new MyResourceHandler(resourcesFolderPath);
-                        };
+                        }
                     }
 
                     // Every video URL returns here, so it never reaches the campaign, sound or
@@ -1612,7 +1607,7 @@ namespace WinForms_GettingStarted
                     {
                         // This logo always maps to one fixed file, whatever directory the URL
                         // uses.
-                        localResourcePath = $"{Directory.GetCurrentDirectory()}\\Resource\\{"images"}\\{"jackpot"}\\{"jackpot-machine-logo.png"}";
+                        localResourcePath = $"{Directory.GetCurrentDirectory()}\\Resource\\images\\jackpot\\jackpot-machine-logo.png";
                     }
                     else if (request.Url.Contains("images/arcade/Game_Default.webm"))
                     {
@@ -2051,7 +2046,7 @@ namespace WinForms_GettingStarted
                 // The provider prefix comes before the first '_': "JILISW_X" gives "JILISW", and a
                 // code without '_' is its own prefix. The listed providers skip the start and
                 // focus clicks.
-                if (gameCode.Split('_')[0] != "RK5" && gameCode.Split('_')[0] != "CQ9" && gameCode != "BE_GINKGO01" && providerCode != "DG" && providerCode != "MT")
+                if (providerCode != "RK5" && providerCode != "CQ9" && gameCode != "BE_GINKGO01" && providerCode != "DG" && providerCode != "MT")
                 {
                     // The first key after entering a game only clicks Start and clears it, so that
                     // key is not mapped. Later keys first click (10,10) to give the game frame
@@ -2080,7 +2075,7 @@ namespace WinForms_GettingStarted
                         // 999 instead of up/down taps.
                         if (providerCode== "JILISW" || gameCode== "BE_GINKGO01"||gameCode== "DG_Lobby")
                         {
-                            this.webview.ExecuteScriptAsync($"window.handleKeyDown({int.Parse("999")});");
+                            this.webview.ExecuteScriptAsync("window.handleKeyDown(999);");
                             break;
                         }
 
@@ -2104,7 +2099,7 @@ namespace WinForms_GettingStarted
                         }
                         if (providerCode == "JILISW" || gameCode == "BE_GINKGO01" || gameCode== "DG_Lobby")
                         {
-                            this.webview.ExecuteScriptAsync($"window.handleKeyDown({int.Parse("999")});");
+                            this.webview.ExecuteScriptAsync("window.handleKeyDown(999);");
                             break;
                         }
 
@@ -2668,8 +2663,7 @@ namespace WinForms_GettingStarted
             // Windows would place or maximize the window itself.
             FormBorderStyle = FormBorderStyle.None;
             WindowState = FormWindowState.Normal;
-            int selectedScreenIndex = 0;
-            selectedScreenIndex = DisplayScreenResolutions();
+            int selectedScreenIndex = DisplayScreenResolutions();
             Console.WriteLine($"--- 選擇螢幕 #{selectedScreenIndex} ---");
             Console.WriteLine($"--- 選擇解析度: {screenFullWidth} x {screenFullHeight} 像素");
             TopMost = true;
