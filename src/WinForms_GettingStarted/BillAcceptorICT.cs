@@ -16,10 +16,10 @@ namespace WinForms_GettingStarted
     /// 6. API 回非 200 -> Reject(0x0F)
     /// 7. 非同步，不阻塞前端
     ///
-    /// 依你目前 BillGate ICT 的 v1.1 操作需求，POWER UP 收到後必須馬上回應 ACK = 02h，
+    /// 依 BillGate ICT 的 v1.1 操作需求，POWER UP 收到後必須馬上回應 ACK = 02h，
     /// 同時送出 ENABLE = 3Eh。
     /// 投鈔資訊回覆採用 v1.0：BA 會先回 00h，return 後再回覆面額碼，例如 100 元 = 0x40。
-    /// ACK / REJECT / RETURN 指令格式也以你目前既有實作為準。
+    /// ACK / REJECT / RETURN 指令格式也以目前既有實作為準。
     /// </summary>
     public sealed class BillAcceptorICT : IDisposable
     {
@@ -181,7 +181,7 @@ namespace WinForms_GettingStarted
         }
 
         // ============================================================
-        // 對外方法：與你前端 PNG Test 版接口盡量一致
+        // 對外方法
         // ============================================================
 
         public void StartBackgroundListening()
@@ -724,7 +724,7 @@ namespace WinForms_GettingStarted
             // therefore never reach the status handling further down.
             if (b == 0x00) return;
 
-            // 你的 host 端 ACK/Reject/Hold 可能會被 BillGate 或裝置回顯，直接忽略
+            // host 端 ACK/Reject/Hold 可能會被 BillGate 或裝置回顯，直接忽略
             // 這不是 API 事件，所以不要誤判成業務狀態。
             if (b == CMD_ACCEPT) return; // 0x02
             if (b == CMD_REJECT) return; // 0x0F
@@ -773,7 +773,7 @@ namespace WinForms_GettingStarted
             if (b == ST_STACKING)
             {
                 // 這是 BillGate 正在收分中的狀態，不應再送 POLL。
-                // 若你的 API 流程是 escrow 後等待判斷，就讓它停在 held 狀態，直到 API 回來。
+                // 若 API 流程是 escrow 後等待判斷，就讓它停在 held 狀態，直到 API 回來。
                 FireState("BillGate正在收分");
                 return;
             }
@@ -800,7 +800,7 @@ namespace WinForms_GettingStarted
 
             if (b == ST_INHIBIT_STATUS)
             {
-                // Inhibit 不是 API 狀態，保留原始邏輯，不動你的商業流程
+                // Inhibit 不是 API 狀態，保留原始邏輯，不動商業流程
                 _loggedEnableStatus = false;
                 Console.WriteLine("[BA] 裝置回報：禁止收分/Inhibit (0x5E)，重送 Enable");
                 FireState("BillGate目前禁止收分");
@@ -857,7 +857,7 @@ namespace WinForms_GettingStarted
 
             lock (_billLock)
             {
-                // 你的需求是單筆 escrow 管理。
+                // 單筆 escrow 管理：
                 // 若前一筆還沒被 API 決策完成，就不再開新的 escrow。
                 if (_pendingBill != null)
                 {

@@ -42,7 +42,7 @@ namespace WinForms_GettingStarted
             string aesAmt = AESUtil.AESEncrypt(amount.ToString(), form1.transactionKey);
             string aesPromo = AESUtil.AESEncrypt(promotionCode, form1.transactionKey);
 
-            // MO004: 送 machineNonce 計算 hwid
+            // 送 machineNonce 計算 hwid
             var machineNonce = form1.machineNonce;
             string hwidForThisRequest = null;
             if (!string.IsNullOrEmpty(machineNonce))
@@ -65,7 +65,7 @@ namespace WinForms_GettingStarted
             object payload;
             // inv may be null, and every invoice field is then null.
             var inv = form1.invoiceInfo;
-            bool invEnabled = Program._enabledInvoice;   // 對齊 HwidA 的 enabledInvoice + nonce + hwid 模式
+            bool invEnabled = Program._enabledInvoice;   // enabledInvoice + nonce + hwid 模式
             // The two payloads differ only in hwid. Without one, the key is left out rather than
             // sent as null.
             if (hwidForThisRequest != null)
